@@ -1,0 +1,28 @@
+using Newtonsoft.Json;
+
+namespace MelvaTo.Wrapper.Updater.Models
+{
+    public class JavaManifest
+    {
+        [JsonProperty("32")]
+        private string _32 { get; set; }
+
+        [JsonProperty("64")]
+        private string _64 { get; set; }
+
+        [JsonProperty("build")]
+        public string Build { get; set; }
+
+        [JsonIgnore] private string _baseUrl { get; } = "https://launcher-updates.example/get/java";
+
+        public string Get32Download()
+        {
+            return _baseUrl + _32;
+        }
+
+        public string Get64Download()
+        {
+            return _baseUrl + _64;
+        }
+    }
+}

@@ -1,0 +1,99 @@
+// Stand-in for MahApps.Metro's ThemeManager (MahApps.Metro is not served by any registry):
+// accents and the light and dark themes as plain resource dictionaries that it merges into the
+// application's resources.
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Media;
+
+namespace MahApps.Metro
+{
+    public class Accent
+    {
+        public Accent(string name, ResourceDictionary resources)
+        {
+            Name = name;
+            Resources = resources;
+        }
+
+        public string Name { get; }
+
+        /// <summary>
+        ///     AccentColor и AccentColorBrush.
+        /// </summary>
+        public ResourceDictionary Resources { get; }
+    }
+
+    public class AppTheme
+    {
+        public AppTheme(string name, ResourceDictionary resources)
+        {
+            Name = name;
+            Resources = resources;
+        }
+
+        public string Name { get; }
+
+        /// <summary>
+        ///     WindowBackgroundBrush и TextBrush.
+        /// </summary>
+        public ResourceDictionary Resources { get; }
+    }
+
+    public static class ThemeManager
+    {
+        /// <summary>
+        ///     Акценты, которых нет среди именованных цветов WPF.
+        /// </summary>
+        private static readonly Dictionary<string, string> _otherColours =
+            new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            {
+                {"Emerald", "#FF50C878"},
+                {"Cobalt", "#FF0047AB"},
+                {"Amber", "#FFFFBF00"},
+                {"Steel", "#FF4682B4"},
+                {"Mauve", "#FFE0B0FF"},
+                {"Taupe", "#FF483C32"}
+            };
+
+        private static Accent _currentAccent;
+        private static AppTheme _currentTheme;
+
+        /// <summary>
+        ///     Акцент по имени цвета в любом регистре, например "Blue" или "BLUE".
+        /// </summary>
+        public static Accent GetAccent(string name)
+        {
+            var colour = (Color) ColorConverter.ConvertFromString(_otherColours.TryGetValue(name, out var hex) ? hex : name);
+            return new Accent(name, new ResourceDictionary
+            {
+                ["AccentColor"] = colour,
+                ["AccentColorBrush"] = new SolidColorBrush(colour)
+            });
+        }
+
+        /// <summary>
+        ///     Тема "BaseDark" или "BaseLight".
+        /// </summary>
+        public static AppTheme GetAppTheme(string name)
+        {
+            var isDark = name == "BaseDark";
+            return new AppTheme(name, new ResourceDictionary
+            {
+                ["WindowBackgroundBrush"] = new SolidColorBrush(isDark ? Color.FromRgb(0x25, 0x25, 0x25) : Colors.White),
+                ["TextBrush"] = new SolidColorBrush(isDark ? Colors.White : Colors.Black)
+            });
+        }
+
+        public static void ChangeAppStyle(Application application, Accent accent, AppTheme theme)
+        {
+            var dictionaries = application.Resources.MergedDictionaries;
+            dictionaries.Remove(_currentAccent?.Resources);
+            dictionaries.Remove(_currentTheme?.Resources);
+            dictionaries.Add(accent.Resources);
+            dictionaries.Add(theme.Resources);
+            _currentAccent = accent;
+            _currentTheme = theme;
+        }
+    }
+}

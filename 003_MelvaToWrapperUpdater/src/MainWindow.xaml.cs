@@ -82,8 +82,8 @@ namespace MelvaTo.Wrapper.Updater
             _arguments = arguments;
             _webClient = new WebClient();
 
-            LoadRuntimeArguments();
             ParseArguments();
+            LoadRuntimeArguments();
             InitializeComponent();
         }
 
@@ -175,7 +175,7 @@ namespace MelvaTo.Wrapper.Updater
                     }
                     else if (argument.EndsWith("\""))
                     {
-                        arguments += $"\"{argument.Substring(0, argument.Length - 1)}\" ";
+                        arguments += $"\"{argument.Substring(argument.StartsWith("\"") ? 1 : 0, argument.Length - (argument.StartsWith("\"") ? 2 : 1))}\" ";
                     }
                     else
                     {

@@ -444,9 +444,8 @@ namespace MelvaTo.Views.Dialogs
                         {
                             return "Название профиля не может быть пустым.";
                         }
-                        // A profile whose Id equals SelectedProfile is excluded from the
-                        // duplicate-name check.
-                        if (_profileManager.Values.Any(launcherProfile => launcherProfile.Name == ProfileName && launcherProfile.Id != _profileManager.SelectedProfile))
+                        // The edited profile itself is excluded from the duplicate-name check.
+                        if (_profileManager.Values.Any(launcherProfile => launcherProfile.Name == ProfileName && launcherProfile.Id != Profile.Id))
                         {
                             return "Профиль с таким названием уже существует.";
                         }

@@ -123,10 +123,10 @@ namespace MelvaTo.Views.Flyouts
         public void AppendLogUnindented(string text = "")
         {
             // The newline is added only before entries after the first. A buffer holding only
-            // whitespace counts as empty. "hh" is the 12-hour clock with no AM/PM marker, so
-            // 13:05:07 prints as 01:05:07.xxxx.
+            // whitespace counts as empty. "HH" is the 24-hour clock, so 13:05:07 prints as
+            // 13:05:07.xxxx.
             AppendLogToConsole((string.IsNullOrWhiteSpace(ConsoleText) ? string.Empty : Environment.NewLine) +
-                               $"[{DateTime.Now:hh:mm:ss.ffff}] {text}");
+                               $"[{DateTime.Now:HH:mm:ss.ffff}] {text}");
         }
 
         private void AppendLogToConsole(string log)
@@ -186,6 +186,14 @@ namespace MelvaTo.Views.Flyouts
         private void Copy_OnClicked(object sender, RoutedEventArgs e)
         {
             Clipboard.SetDataObject(_consoleText.ToString());
+        }
+
+        private void ConsoleText_OnTextChanged(object sender, TextChangedEventArgs e)
+        {
+            if (ScrollToEnd)
+            {
+                ((TextBox) sender).ScrollToEnd();
+            }
         }
 
         private void OnPropertyChanged([CallerMemberName] string propertyName = null)

@@ -291,11 +291,10 @@ namespace MelvaTo.Views.Flyouts
 
         public bool CheckForUpdates
         {
-            // This is inverted: true here means the stored CheckForUpdates is false.
-            get => !App.LauncherSettings.CheckForUpdates;
+            get => App.LauncherSettings.CheckForUpdates;
             set
             {
-                App.LauncherSettings.CheckForUpdates = !value;
+                App.LauncherSettings.CheckForUpdates = value;
                 OnPropertyChanged();
             }
         }

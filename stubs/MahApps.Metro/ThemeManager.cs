@@ -10,34 +10,18 @@ namespace MahApps.Metro
 {
     public class Accent
     {
-        public Accent(string name, ResourceDictionary resources)
-        {
-            Name = name;
-            Resources = resources;
-        }
-
-        public string Name { get; }
-
         /// <summary>
         ///     AccentColor и AccentColorBrush.
         /// </summary>
-        public ResourceDictionary Resources { get; }
+        public ResourceDictionary Resources { get; set; }
     }
 
     public class AppTheme
     {
-        public AppTheme(string name, ResourceDictionary resources)
-        {
-            Name = name;
-            Resources = resources;
-        }
-
-        public string Name { get; }
-
         /// <summary>
         ///     WindowBackgroundBrush и TextBrush.
         /// </summary>
-        public ResourceDictionary Resources { get; }
+        public ResourceDictionary Resources { get; set; }
     }
 
     public static class ThemeManager
@@ -65,11 +49,14 @@ namespace MahApps.Metro
         public static Accent GetAccent(string name)
         {
             var colour = (Color) ColorConverter.ConvertFromString(_otherColours.TryGetValue(name, out var hex) ? hex : name);
-            return new Accent(name, new ResourceDictionary
+            return new Accent
             {
-                ["AccentColor"] = colour,
-                ["AccentColorBrush"] = new SolidColorBrush(colour)
-            });
+                Resources = new ResourceDictionary
+                {
+                    ["AccentColor"] = colour,
+                    ["AccentColorBrush"] = new SolidColorBrush(colour)
+                }
+            };
         }
 
         /// <summary>
@@ -78,11 +65,14 @@ namespace MahApps.Metro
         public static AppTheme GetAppTheme(string name)
         {
             var isDark = name == "BaseDark";
-            return new AppTheme(name, new ResourceDictionary
+            return new AppTheme
             {
-                ["WindowBackgroundBrush"] = new SolidColorBrush(isDark ? Color.FromRgb(0x25, 0x25, 0x25) : Colors.White),
-                ["TextBrush"] = new SolidColorBrush(isDark ? Colors.White : Colors.Black)
-            });
+                Resources = new ResourceDictionary
+                {
+                    ["WindowBackgroundBrush"] = new SolidColorBrush(isDark ? Color.FromRgb(0x25, 0x25, 0x25) : Colors.White),
+                    ["TextBrush"] = new SolidColorBrush(isDark ? Colors.White : Colors.Black)
+                }
+            };
         }
 
         public static void ChangeAppStyle(Application application, Accent accent, AppTheme theme)

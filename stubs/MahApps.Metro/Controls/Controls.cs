@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -97,6 +98,28 @@ namespace MahApps.Metro.Controls
         }
     }
 
+    /// <summary>
+    ///     Шаблон панелей и диалогов заменителя: фон элемента, заголовок сверху, содержимое под ним.
+    /// </summary>
+    internal static class TitledTemplate
+    {
+        internal static ControlTemplate Create(Type owner, string titlePath)
+        {
+            var title = new FrameworkElementFactory(typeof(TextBlock));
+            title.SetValue(TextBlock.FontSizeProperty, 24d);
+            title.SetValue(DockPanel.DockProperty, Dock.Top);
+            title.SetBinding(TextBlock.TextProperty, new Binding(titlePath) {RelativeSource = RelativeSource.TemplatedParent});
+            var panel = new FrameworkElementFactory(typeof(DockPanel));
+            panel.SetValue(FrameworkElement.MarginProperty, new Thickness(10));
+            panel.AppendChild(title);
+            panel.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
+            var border = new FrameworkElementFactory(typeof(Border));
+            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+            border.AppendChild(panel);
+            return new ControlTemplate(owner) {VisualTree = border};
+        }
+    }
+
     public enum Position
     {
         Left,
@@ -119,6 +142,12 @@ namespace MahApps.Metro.Controls
 
         public static readonly DependencyProperty AreAnimationsEnabledProperty =
             DependencyProperty.Register(nameof(AreAnimationsEnabled), typeof(bool), typeof(Flyout), new PropertyMetadata(false));
+
+        static Flyout()
+        {
+            TemplateProperty.OverrideMetadata(typeof(Flyout),
+                new FrameworkPropertyMetadata(TitledTemplate.Create(typeof(Flyout), nameof(Header))));
+        }
 
         public Flyout()
         {

@@ -3,7 +3,6 @@
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Data;
 
 namespace MahApps.Metro.Controls.Dialogs
 {
@@ -17,18 +16,8 @@ namespace MahApps.Metro.Controls.Dialogs
 
         static BaseMetroDialog()
         {
-            var title = new FrameworkElementFactory(typeof(TextBlock));
-            title.SetValue(TextBlock.FontSizeProperty, 24d);
-            title.SetBinding(TextBlock.TextProperty, new Binding(nameof(Title)) {RelativeSource = RelativeSource.TemplatedParent});
-            var panel = new FrameworkElementFactory(typeof(StackPanel));
-            panel.SetValue(MarginProperty, new Thickness(30, 10, 30, 10));
-            panel.AppendChild(title);
-            panel.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
-            var border = new FrameworkElementFactory(typeof(Border));
-            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(BackgroundProperty));
-            border.AppendChild(panel);
             TemplateProperty.OverrideMetadata(typeof(BaseMetroDialog),
-                new FrameworkPropertyMetadata(new ControlTemplate(typeof(BaseMetroDialog)) {VisualTree = border}));
+                new FrameworkPropertyMetadata(TitledTemplate.Create(typeof(BaseMetroDialog), nameof(Title))));
         }
 
         public BaseMetroDialog()

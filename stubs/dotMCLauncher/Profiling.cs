@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Newtonsoft.Json.Linq;
 
 namespace dotMCLauncher.Profiling
 {
@@ -45,6 +46,12 @@ namespace dotMCLauncher.Profiling
 
         [JsonProperty("javaArgs", NullValueHandling = NullValueHandling.Ignore)]
         public string JavaArguments { get; set; }
+
+        /// <summary>
+        ///     Прочие поля профиля, которые пишут другие лаунчеры: сохраняются как были.
+        /// </summary>
+        [JsonExtensionData]
+        private IDictionary<string, JToken> _otherFields { get; set; }
     }
 
     /// <summary>
@@ -63,6 +70,12 @@ namespace dotMCLauncher.Profiling
 
         [JsonIgnore]
         public ICollection<LauncherProfile> Values => Profiles.Values;
+
+        /// <summary>
+        ///     Прочие поля файла, которые пишут другие лаунчеры: сохраняются как были.
+        /// </summary>
+        [JsonExtensionData]
+        private IDictionary<string, JToken> _otherFields { get; set; }
 
         /// <summary>
         ///     Читает файл; если его нет, профилей нет.

@@ -150,8 +150,12 @@ namespace MelvaTo.Views.Windows
                 return;
             }
 
-            _profileManager.SelectedProfile = _selectedProfile.Id;
-            _profileManager.Save(_profilesPath);
+            if (_profileManager.SelectedProfile != _selectedProfile.Id)
+            {
+                _profileManager.SelectedProfile = _selectedProfile.Id;
+                _profileManager.Save(_profilesPath);
+            }
+
             VersionButton.Content = _selectedProfile.Type == LauncherProfileType.LATEST_RELEASE ? "Последний релиз"
                 : _selectedProfile.Type == LauncherProfileType.LATEST_SNAPSHOT ? "Последний снапшот"
                 : _selectedProfile.LastVersionId;

@@ -1,6 +1,6 @@
 // Stand-in for MahApps.Metro's ThemeManager (MahApps.Metro is not served by any registry):
 // accents and the light and dark themes as plain resource dictionaries that it merges into the
-// application's resources.
+// application's resources, with the light theme for an application that picks none.
 using System;
 using System.Collections.Generic;
 using System.Windows;
@@ -73,6 +73,21 @@ namespace MahApps.Metro
                     ["TextBrush"] = new SolidColorBrush(isDark ? Colors.White : Colors.Black)
                 }
             };
+        }
+
+        /// <summary>
+        ///     Светлая тема для окон приложения, которое не выбрало свою: без неё у окон нет ни фона,
+        ///     ни цвета текста. ChangeAppStyle заменяет её.
+        /// </summary>
+        internal static void ApplyDefaultTheme()
+        {
+            if (_currentTheme != null || Application.Current == null)
+            {
+                return;
+            }
+
+            _currentTheme = GetAppTheme("BaseLight");
+            Application.Current.Resources.MergedDictionaries.Add(_currentTheme.Resources);
         }
 
         public static void ChangeAppStyle(Application application, Accent accent, AppTheme theme)

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Markup;
 using System.Windows.Media;
@@ -27,6 +28,7 @@ namespace MahApps.Metro.Controls
 
         public MetroWindow()
         {
+            ThemeManager.ApplyDefaultTheme();
             SetResourceReference(BackgroundProperty, "WindowBackgroundBrush");
             SetResourceReference(ForegroundProperty, "TextBrush");
         }
@@ -99,19 +101,35 @@ namespace MahApps.Metro.Controls
     }
 
     /// <summary>
-    ///     Шаблон панелей и диалогов заменителя: фон элемента, заголовок сверху, содержимое под ним.
+    ///     Шаблон панелей и диалогов заменителя: фон элемента, заголовок сверху (у панелей с кнопкой
+    ///     закрытия), содержимое под ним. Элементы задают его своим значением, потому что стиль темы
+    ///     Windows перекрывает значение по умолчанию.
     /// </summary>
     internal static class TitledTemplate
     {
-        internal static ControlTemplate Create(Type owner, string titlePath)
+        internal static ControlTemplate Create(Type owner, string titlePath, RoutedEventHandler close = null)
         {
             var title = new FrameworkElementFactory(typeof(TextBlock));
             title.SetValue(TextBlock.FontSizeProperty, 24d);
-            title.SetValue(DockPanel.DockProperty, Dock.Top);
             title.SetBinding(TextBlock.TextProperty, new Binding(titlePath) {RelativeSource = RelativeSource.TemplatedParent});
+            var header = new FrameworkElementFactory(typeof(DockPanel));
+            header.SetValue(DockPanel.DockProperty, Dock.Top);
+            if (close != null)
+            {
+                var button = new FrameworkElementFactory(typeof(Button));
+                button.SetValue(DockPanel.DockProperty, Dock.Right);
+                button.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
+                button.SetValue(ContentControl.ContentProperty, "✕");
+                button.SetValue(FrameworkElement.ToolTipProperty, "Закрыть");
+                button.SetValue(FrameworkElement.WidthProperty, 30d);
+                button.AddHandler(ButtonBase.ClickEvent, close);
+                header.AppendChild(button);
+            }
+
+            header.AppendChild(title);
             var panel = new FrameworkElementFactory(typeof(DockPanel));
             panel.SetValue(FrameworkElement.MarginProperty, new Thickness(10));
-            panel.AppendChild(title);
+            panel.AppendChild(header);
             panel.AppendChild(new FrameworkElementFactory(typeof(ContentPresenter)));
             var border = new FrameworkElementFactory(typeof(Border));
             border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
@@ -143,14 +161,21 @@ namespace MahApps.Metro.Controls
         public static readonly DependencyProperty AreAnimationsEnabledProperty =
             DependencyProperty.Register(nameof(AreAnimationsEnabled), typeof(bool), typeof(Flyout), new PropertyMetadata(false));
 
+        /// <summary>
+        ///     Кнопка закрытия в заголовке закрывает панель, как отмена.
+        /// </summary>
+        private static readonly ControlTemplate _template = TitledTemplate.Create(typeof(Flyout), nameof(Header),
+            (sender, args) => ((Flyout) ((FrameworkElement) sender).TemplatedParent).IsOpen = false);
+
         static Flyout()
         {
-            TemplateProperty.OverrideMetadata(typeof(Flyout),
-                new FrameworkPropertyMetadata(TitledTemplate.Create(typeof(Flyout), nameof(Header))));
+            HorizontalContentAlignmentProperty.OverrideMetadata(typeof(Flyout),
+                new FrameworkPropertyMetadata(HorizontalAlignment.Left, (d, e) => ((Flyout) d).Dock()));
         }
 
         public Flyout()
         {
+            Template = _template;
             Visibility = Visibility.Collapsed;
             SetResourceReference(BackgroundProperty, "WindowBackgroundBrush");
             Dock();
@@ -177,10 +202,15 @@ namespace MahApps.Metro.Controls
             set => SetValue(AreAnimationsEnabledProperty, value);
         }
 
+        /// <summary>
+        ///     Прижимает панель к краю Position; с HorizontalContentAlignment Stretch панель
+        ///     растягивается на всю ширину.
+        /// </summary>
         private void Dock()
         {
             var isVertical = Position == Position.Left || Position == Position.Right;
-            HorizontalAlignment = Position == Position.Left ? HorizontalAlignment.Left
+            HorizontalAlignment = HorizontalContentAlignment == HorizontalAlignment.Stretch ? HorizontalAlignment.Stretch
+                : Position == Position.Left ? HorizontalAlignment.Left
                 : Position == Position.Right ? HorizontalAlignment.Right : HorizontalAlignment.Stretch;
             VerticalAlignment = isVertical ? VerticalAlignment.Stretch
                 : Position == Position.Top ? VerticalAlignment.Top : VerticalAlignment.Bottom;

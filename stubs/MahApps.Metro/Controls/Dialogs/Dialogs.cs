@@ -14,14 +14,11 @@ namespace MahApps.Metro.Controls.Dialogs
         public static readonly DependencyProperty TitleProperty =
             DependencyProperty.Register(nameof(Title), typeof(string), typeof(BaseMetroDialog));
 
-        static BaseMetroDialog()
-        {
-            TemplateProperty.OverrideMetadata(typeof(BaseMetroDialog),
-                new FrameworkPropertyMetadata(TitledTemplate.Create(typeof(BaseMetroDialog), nameof(Title))));
-        }
+        private static readonly ControlTemplate _template = TitledTemplate.Create(typeof(BaseMetroDialog), nameof(Title));
 
         public BaseMetroDialog()
         {
+            Template = _template;
             SetResourceReference(BackgroundProperty, "WindowBackgroundBrush");
         }
 

@@ -175,7 +175,8 @@ namespace MelvaTo.Wrapper.Updater
                     }
                     else if (argument.EndsWith("\""))
                     {
-                        arguments += $"\"{argument.Substring(argument.StartsWith("\"") ? 1 : 0, argument.Length - (argument.StartsWith("\"") ? 2 : 1))}\" ";
+                        var start = argument.StartsWith("\"") ? 1 : 0;
+                        arguments += $"\"{argument.Substring(start, argument.Length - 1 - start)}\" ";
                     }
                     else
                     {

@@ -56,7 +56,8 @@ namespace MelvaTo.Views.Windows
 
         private async void MainWindow_OnLoaded(object sender, RoutedEventArgs e)
         {
-            ConsoleFlyout.AppendLog($"MelvaTo {Assembly.GetExecutingAssembly().GetName().Version}");
+            var version = Assembly.GetExecutingAssembly().GetName().Version;
+            ConsoleFlyout.AppendLog($"MelvaTo {version}");
             Helpers.CheckAndCreateDirectory(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.MC_VERSIONS));
 
             _profileManager = ProfileManager.Load(_profilesPath);
@@ -83,7 +84,6 @@ namespace MelvaTo.Views.Windows
                 VersionButton.IsEnabled = true;
             }
 
-            var version = Assembly.GetExecutingAssembly().GetName().Version;
             if (App.LauncherSettings.LauncherVersion != version)
             {
                 App.LauncherSettings.LauncherVersion = version;

@@ -1,9 +1,11 @@
 // Stand-in for MahApps.Metro's ThemeManager (MahApps.Metro is not served by any registry):
 // accents and the light and dark themes as plain resource dictionaries that it merges into the
-// application's resources, with the light theme for an application that picks none.
+// application's resources, with the light theme for an application that picks none. A theme also
+// gives the controls whose Windows style fixes their text colour the theme's text colour.
 using System;
 using System.Collections.Generic;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Media;
 
 namespace MahApps.Metro
@@ -19,7 +21,8 @@ namespace MahApps.Metro
     public class AppTheme
     {
         /// <summary>
-        ///     WindowBackgroundBrush и TextBrush.
+        ///     WindowBackgroundBrush, TextBrush и стили с цветом TextBrush для флажков, переключателей,
+        ///     меток и раскрывающихся панелей.
         /// </summary>
         public ResourceDictionary Resources { get; set; }
     }
@@ -65,14 +68,20 @@ namespace MahApps.Metro
         public static AppTheme GetAppTheme(string name)
         {
             var isDark = name == "BaseDark";
-            return new AppTheme
+            var text = new SolidColorBrush(isDark ? Colors.White : Colors.Black);
+            var resources = new ResourceDictionary
             {
-                Resources = new ResourceDictionary
-                {
-                    ["WindowBackgroundBrush"] = new SolidColorBrush(isDark ? Color.FromRgb(0x25, 0x25, 0x25) : Colors.White),
-                    ["TextBrush"] = new SolidColorBrush(isDark ? Colors.White : Colors.Black)
-                }
+                ["WindowBackgroundBrush"] = new SolidColorBrush(isDark ? Color.FromRgb(0x25, 0x25, 0x25) : Colors.White),
+                ["TextBrush"] = text
             };
+
+            // Стили Windows задают этим элементам системный цвет текста, который перекрывает унаследованный.
+            foreach (var type in new[] {typeof(CheckBox), typeof(RadioButton), typeof(Label), typeof(Expander)})
+            {
+                resources[type] = new Style(type) {Setters = {new Setter(Control.ForegroundProperty, text)}};
+            }
+
+            return new AppTheme {Resources = resources};
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 // Stand-in for MahApps.Metro's dialogs (MahApps.Metro is not served by any registry): dialogs
-// shown inside a MetroWindow, and the message dialog with one or two buttons.
+// shown inside a MetroWindow, and the message dialog with one or two buttons under a message
+// that scrolls when the window is too small for it.
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -79,9 +80,18 @@ namespace MahApps.Metro.Controls.Dialogs
             settings = settings ?? new MetroDialogSettings();
             var result = new TaskCompletionSource<MessageDialogResult>();
             var buttons = new StackPanel {Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right};
-            var panel = new StackPanel();
-            panel.Children.Add(new TextBlock {Text = message, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 10)});
+            DockPanel.SetDock(buttons, Dock.Bottom);
+
+            // Кнопки всегда внизу диалога, а сообщение занимает оставшееся место и прокручивается,
+            // если не помещается в окно.
+            var panel = new DockPanel();
             panel.Children.Add(buttons);
+            panel.Children.Add(new ScrollViewer
+            {
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
+                Content = new TextBlock {Text = message, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 10)}
+            });
             var dialog = new BaseMetroDialog {Title = title, Content = panel};
             if (settings.ColorScheme == MetroDialogColorScheme.Accented)
             {

@@ -83,8 +83,8 @@ namespace MelvaTo.Updater
                 .WithParsed(args => RuntimeArguments = args)
                 .WithNotParsed(Console.WriteLine);
 
-            DirectoryProvider.McRootDirectory = RuntimeArguments.WorkingDirectory;
-            DirectoryProvider.LauncherDirectory = RuntimeArguments.LauncherDirectory;
+            DirectoryProvider.McRootDirectory = RuntimeArguments?.WorkingDirectory;
+            DirectoryProvider.LauncherDirectory = RuntimeArguments?.LauncherDirectory;
         }
 
         /// <summary>

@@ -125,7 +125,7 @@ namespace MelvaTo.Updater
 
         #region Methods
 
-        private async void CheckUpdates()
+        private async Task CheckUpdates()
         {
             await Task.Run(async () =>
             {
@@ -216,7 +216,10 @@ namespace MelvaTo.Updater
                 else if (argument.Contains(' '))
                 {
                     if (argument.EndsWith("\\\""))
-                        arguments += $"\"{argument.Substring(argument.StartsWith("\\\"") ? 1 : 0, argument.Length - (2 + (argument.StartsWith("\\\"") ? 1 : 0)))}\" ";
+                    {
+                        var start = argument.StartsWith("\\\"") ? 2 : argument.StartsWith("\"") ? 1 : 0;
+                        arguments += $"\"{argument.Substring(start, argument.Length - (2 + start))}\" ";
+                    }
                     else if (argument.EndsWith("\"")) 
                         arguments += $"\"{argument.Substring(argument.StartsWith("\"") ? 1 : 0, argument.Length - (1 + (argument.StartsWith("\"") ? 1 : 0)))}\" ";
                     else
@@ -307,7 +310,7 @@ namespace MelvaTo.Updater
                         "TIMEOUT 5\r\n\r\n" +
                         "DEL /Q /F \"" + new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath + "\"\r\n" +
                         "MOVE /Y \"" + executable + "\" \"" +
-                        Path.GetFileName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath) + "\"\r\n\r\n" +
+                        new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath + "\"\r\n\r\n" +
                         "START \"\" \"" + new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath + "\"\r\n" +
                         "\r\nDEL \"%~f0\" & EXIT";
 
@@ -332,7 +335,7 @@ namespace MelvaTo.Updater
             }
         }
 
-        private async void LoadRuntimeArguments()
+        private void LoadRuntimeArguments()
         {
             var path = string.Empty;
             var paths = new[]
@@ -369,11 +372,11 @@ namespace MelvaTo.Updater
                 error = 1;
             }
 
+            // Окно ещё не создано, поэтому сообщение показывается отдельным окном.
             if (error == 1)
-                await DialogManager.ShowMessageAsync(this, "Ошибка!",
+                MessageBox.Show(
                     "Не удалось прочитать файл заданных параметров запуска: файл повреждён или содержит ошибки.\n\n" +
-                    "Он будет проигнорирован.", MessageDialogStyle.Affirmative,
-                    new MetroDialogSettings {ColorScheme = MetroDialogColorScheme.Accented});
+                    "Он будет проигнорирован.", "Ошибка!", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         private async Task CheckProcesses()

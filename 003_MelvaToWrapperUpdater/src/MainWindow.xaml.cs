@@ -36,7 +36,7 @@ namespace MelvaTo.Wrapper.Updater
         private Stopwatch _stopwatch { get; set; }
 
         private static string _launcherPath => 
-            _runtimeArguments.LauncherDirectory 
+            _runtimeArguments?.LauncherDirectory 
             ?? Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), 
                 ".melvato"
@@ -87,7 +87,7 @@ namespace MelvaTo.Wrapper.Updater
             InitializeComponent();
         }
 
-        private async void CheckUpdates()
+        private async Task CheckUpdates()
         {
             await Task.Run(async () =>
             {
@@ -171,7 +171,8 @@ namespace MelvaTo.Wrapper.Updater
                 {
                     if (argument.EndsWith(@"\"""))
                     {
-                        arguments += $"\"{argument.Substring(0, argument.Length - 2)}\" ";
+                        var start = argument.StartsWith(@"\""") ? 2 : argument.StartsWith("\"") ? 1 : 0;
+                        arguments += $"\"{argument.Substring(start, argument.Length - 2 - start)}\" ";
                     }
                     else if (argument.EndsWith("\""))
                     {
@@ -298,7 +299,7 @@ DEL ""%~f0"" & EXIT";
             {
                 ButtonCancel.Click += (a, ch) => { Environment.Exit(0); };
 
-                await Task.Run(() => { CheckUpdates(); });
+                await Task.Run(CheckUpdates);
             }
             catch (Exception exception)
             {
@@ -306,7 +307,7 @@ DEL ""%~f0"" & EXIT";
             }
         }
 
-        private async void LoadRuntimeArguments()
+        private void LoadRuntimeArguments()
         {
             var pathCandidates = new[]
             {
@@ -353,17 +354,15 @@ DEL ""%~f0"" & EXIT";
                 result = 1;
             }
 
+            // Окно ещё не создано, поэтому сообщение показывается отдельным окном.
             if (result == 1)
             {
-                await DialogManager.ShowMessageAsync(this,
-                    "Ошибка!",
+                MessageBox.Show(
                     "Не удалось прочитать файл заданных параметров запуска: файл повреждён или содержит ошибки." +
                     "\n\nОн будет проигнорирован.",
-                    MessageDialogStyle.Affirmative,
-                    new MetroDialogSettings()
-                    {
-                        ColorScheme = MetroDialogColorScheme.Accented
-                    });
+                    "Ошибка!",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
             }
         }
 
@@ -485,6 +484,7 @@ DEL ""%~f0"" & EXIT";
             ProgressText = "Распаковка сжатого архива...";
             await Task.Run(() =>
             {
+                var extracted = true;
                 using (var zip = ZipFile.Read(Path.Combine(_launcherPath, "temp", "update.zip")))
                 {
                     foreach (var entry in zip)
@@ -495,13 +495,15 @@ DEL ""%~f0"" & EXIT";
                         }
                         catch
                         {
-                            // ignored
+                            extracted = false;
                         }
                     }
                 }
 
                 File.Delete(Path.Combine(_launcherPath, "temp", "update.zip"));
-                ValidatePortableJava();
+                // Недораспакованная сборка удаляется, чтобы её не приняли за установленную.
+                if (extracted) ValidatePortableJava();
+                else Directory.Delete(Path.Combine(_launcherPath, "java", JavaManifest.Build), true);
             });
         }
     }

@@ -139,9 +139,16 @@ namespace MelvaTo.Views.Dialogs
 
             if (Helpers.CheckForInternetConnection())
             {
-                var json = new WebClient().DownloadString("http://downloads.example/meta/javaPacks.json");
-                var javaManifest = JsonConvert.DeserializeObject<JavaManifest>(json);
-                RemoteBuilds = javaManifest.Builds;
+                try
+                {
+                    var json = new WebClient().DownloadString("https://downloads.example/meta/javaPacks.json");
+                    var javaManifest = JsonConvert.DeserializeObject<JavaManifest>(json);
+                    RemoteBuilds = javaManifest.Builds;
+                }
+                catch (WebException)
+                {
+                    // Сервер сборок недоступен: список сборок для загрузки остаётся пустым.
+                }
             }
             else if (LocalBuilds.Count == 0)
             {
@@ -173,7 +180,7 @@ namespace MelvaTo.Views.Dialogs
             }
             else
             {
-                var regex = new Regex("^" + Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java").Replace("\\", "\\\\") + "\\\\(\\w+)\\\\bin\\\\java.exe$");
+                var regex = new Regex("^" + Regex.Escape(Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java")) + "\\\\([^\\\\]+)\\\\bin\\\\java.exe$");
                 if ((oldPath == JavaLocalPath) && (!string.IsNullOrWhiteSpace(JavaLocalPath)))
                 {
                     UsePreinstalledBuildRadioButton.IsChecked = true;
@@ -285,7 +292,19 @@ namespace MelvaTo.Views.Dialogs
                         CancelButton.IsEnabled = false;
                         DataGrid.IsEnabled = false;
                         IsInstalling = true;
-                        await InstallJava();
+                        try
+                        {
+                            await InstallJava();
+                        }
+                        catch (Exception exception)
+                        {
+                            IsInstalling = false;
+                            SelectButton.Content = "Выбрать";
+                            SelectButton.IsEnabled = CancelButton.IsEnabled = DataGrid.IsEnabled = true;
+                            MessageBox.Show($"Не удалось установить портативную версию Java:\n{exception.Message}", "Ошибка!",
+                                MessageBoxButton.OK, MessageBoxImage.Error);
+                            return;
+                        }
                     }
                     Result = Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java", SelectedItem.Build, "bin", "java.exe");
                 }
@@ -300,12 +319,13 @@ namespace MelvaTo.Views.Dialogs
             {
                 SelectButton.Content = $"Скачивание: {args.ProgressPercentage}%";
             };
-            var url = $"http://downloads.example/get/java/{SelectedItem.Build}/{(Environment.Is64BitOperatingSystem ? "x64" : "x32")}/update.zip";
+            var url = $"https://downloads.example/get/java/{SelectedItem.Build}/{(Environment.Is64BitOperatingSystem ? "x64" : "x32")}/update.zip";
             await http.DownloadFileTaskAsync(url, Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "temp", "update.zip"));
 
             SelectButton.Content = "Распаковка...";
             await Task.Run(() =>
             {
+                Exception extractionError = null;
                 using (var archive = Ionic.Zip.ZipFile.Read(Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "temp", "update.zip")))
                 {
                     foreach (var entry in archive)
@@ -314,10 +334,17 @@ namespace MelvaTo.Views.Dialogs
                         {
                             entry.Extract(Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java", SelectedItem.Build), Ionic.Zip.ExtractExistingFileAction.OverwriteSilently);
                         }
-                        catch
+                        catch (Exception exception)
                         {
+                            extractionError = exception;
                         }
                     }
+                }
+                // Недораспакованная сборка удаляется, чтобы её не приняли за установленную.
+                if (extractionError != null)
+                {
+                    Directory.Delete(Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java", SelectedItem.Build), true);
+                    throw extractionError;
                 }
                 File.WriteAllText(Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java", SelectedItem.Build, "build"), new JObject()
                 {

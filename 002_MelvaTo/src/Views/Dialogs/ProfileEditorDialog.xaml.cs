@@ -9,6 +9,7 @@ using MelvaTo.Common.Models;
 using MelvaTo.Common.Providers;
 using MelvaTo.Models;
 using System;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -215,8 +216,9 @@ namespace MelvaTo.Views.Dialogs
         public bool IsDeleted { get; private set; }
 
         /// <summary>
-        /// Reading this runs the indexer with an empty name. That matches no case and sets
-        /// IsSaveEnabled to true. Whitespace-only messages are reported as null.
+        /// Reading this runs the indexer with an empty name. That matches no case and leaves
+        /// IsSaveEnabled as the columns validated so far set it. Whitespace-only messages are
+        /// reported as null.
         /// </summary>
         public string Error
         {
@@ -242,6 +244,11 @@ namespace MelvaTo.Views.Dialogs
         public bool IsDeleteEnabled => _profileManager.Values.Count != 1 && _isEditing;
 
         public bool IsSaveEnabled { get; set; }
+
+        /// <summary>
+        /// Columns whose last validation failed; Save stays disabled while any remains.
+        /// </summary>
+        private HashSet<string> _invalidColumns { get; } = new HashSet<string>();
 
         public ICommand BrowseJavaCommand { get; set; }
         public ICommand BrowseCommand { get; set; }
@@ -306,6 +313,7 @@ namespace MelvaTo.Views.Dialogs
                                                   {
                                                       WorkingDirectory = dialog.SelectedPath;
                                                   }
+                                                  dialog.Dispose();
                                               });
 
             InitializeComponent();
@@ -429,13 +437,14 @@ namespace MelvaTo.Views.Dialogs
         }
 
         /// <summary>
-        /// IsSaveEnabled is reset on every call and reflects only the column validated last.
+        /// IsSaveEnabled is reset on every call and set again only when no column has an error.
         /// </summary>
         public string this[string columnName]
         {
             get
             {
                 IsSaveEnabled = false;
+                _invalidColumns.Add(columnName);
                 OnPropertyChanged(nameof(IsSaveEnabled));
                 switch (columnName)
                 {
@@ -457,7 +466,8 @@ namespace MelvaTo.Views.Dialogs
                         }
                         break;
                 }
-                IsSaveEnabled = true;
+                _invalidColumns.Remove(columnName);
+                IsSaveEnabled = _invalidColumns.Count == 0;
                 OnPropertyChanged(nameof(IsSaveEnabled));
                 return null;
             }

@@ -133,7 +133,8 @@ namespace MelvaTo.Views.Flyouts
                 }
                 catch
                 {
-                    // ignored
+                    // Без данных о модификациях список сборок пуст, как и без интернета.
+                    _modProvider = new ModProvider();
                 }
             }
             else
@@ -644,6 +645,8 @@ namespace MelvaTo.Views.Flyouts
                 _installationDialog.SetCompleted(ModificationInstallationDialog.Stage.OPTIFINE);
             }
 
+            Directory.Delete(tempDir, true);
+
             YandexMetrica.ReportEvent("installed mods", new JObject { { analyticsBundleType, new JObject { { analyticsBundleName, versions } } } }.ToString());
 
             if (Dispatcher != null)
@@ -758,8 +761,9 @@ namespace MelvaTo.Views.Flyouts
                 UpdateLists();
                 Releases.SelectedIndex = 0;
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                MessageBox.Show($"Не удалось удалить версию:\n{exception.Message}", "Ошибка!", MessageBoxButton.OK, MessageBoxImage.Error);
                 UpdateLists();
             }
         }

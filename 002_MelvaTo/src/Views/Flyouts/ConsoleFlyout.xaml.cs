@@ -122,18 +122,8 @@ namespace MelvaTo.Views.Flyouts
 
         public void AppendLogUnindented(string text = "")
         {
-            // The newline is added only before entries after the first. A buffer holding only
-            // whitespace counts as empty. "HH" is the 24-hour clock, so 13:05:07 prints as
-            // 13:05:07.xxxx. Calls from other threads are marshalled here, so the buffer is read on
-            // the UI thread too.
-            if (Dispatcher != null && !Dispatcher.CheckAccess())
-            {
-                Dispatcher.Invoke(() => { AppendLogUnindented(text); });
-                return;
-            }
-
-            AppendLogToConsole((string.IsNullOrWhiteSpace(ConsoleText) ? string.Empty : Environment.NewLine) +
-                               $"[{DateTime.Now:HH:mm:ss.ffff}] {text}");
+            // "HH" is the 24-hour clock, so 13:05:07 prints as 13:05:07.xxxx.
+            AppendLogToConsole($"[{DateTime.Now:HH:mm:ss.ffff}] {text}");
         }
 
         private void AppendLogToConsole(string log)
@@ -146,7 +136,9 @@ namespace MelvaTo.Views.Flyouts
                 return;
             }
 
-            _consoleText.Append(log);
+            // The newline is added only before entries after the first. A buffer holding only
+            // whitespace counts as empty.
+            _consoleText.Append((string.IsNullOrWhiteSpace(ConsoleText) ? string.Empty : Environment.NewLine) + log);
             OnPropertyChanged("ConsoleText");
         }
 

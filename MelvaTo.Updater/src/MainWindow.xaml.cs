@@ -383,7 +383,7 @@ namespace MelvaTo.Updater
         {
             var processesCheckerPath = Path.Combine(_launcherPath, "temp", "processes");
             if (!Directory.Exists(processesCheckerPath)) return;
-            if (new DirectoryInfo(processesCheckerPath).GetFiles().Select(a => a.Name).ToArray().Length == 0) return;
+            if (new DirectoryInfo(processesCheckerPath).GetFiles().Length == 0) return;
 
             var processes = Process.GetProcessesByName("MelvaTo");
             foreach (var item in new DirectoryInfo(processesCheckerPath).GetFiles())

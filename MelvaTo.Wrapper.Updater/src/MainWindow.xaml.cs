@@ -230,9 +230,8 @@ namespace MelvaTo.Wrapper.Updater
             }
 
             ProgressText = "Загрузка данных об обновлениях...";
-            var updateManifestRAW = await _webClient.DownloadStringTaskAsync("https://launcher-updates.example/meta/update.json");
-            var updateManifest = JsonConvert.DeserializeObject<UpdateManifest>(updateManifestRAW);
-            UpdateManifest = updateManifest;
+            UpdateManifest = JsonConvert.DeserializeObject<UpdateManifest>(
+                await _webClient.DownloadStringTaskAsync("https://launcher-updates.example/meta/update.json"));
 
             if (UpdateManifest.Updater?.Version != Assembly.GetExecutingAssembly().GetName().Version.ToString())
             {
@@ -297,7 +296,7 @@ DEL ""%~f0"" & EXIT";
 
             try
             {
-                ButtonCancel.Click += (a, ch) => { Environment.Exit(0); };
+                ButtonCancel.Click += delegate { Environment.Exit(0); };
 
                 await Task.Run(CheckUpdates);
             }
@@ -382,7 +381,7 @@ DEL ""%~f0"" & EXIT";
         {
             var path = Path.Combine(_launcherPath, "temp", "processes");
             if (!Directory.Exists(path)) return;
-            if (new DirectoryInfo(path).GetFiles().Select(a => a.Name).ToArray().Length == 0) return;
+            if (new DirectoryInfo(path).GetFiles().Length == 0) return;
             var processes = Process.GetProcessesByName("MelvaTo");
             foreach (var fileInfo in new DirectoryInfo(path).GetFiles())
             {
@@ -429,7 +428,7 @@ DEL ""%~f0"" & EXIT";
 
             if (JavaProvider.JavaBitInstallation != "32") return;
             if (!Environment.Is64BitOperatingSystem) return;
-            if (Environment.Is64BitOperatingSystem && Helpers.GetTotalPhysicalMemoryAmount() <= 1024) return;
+            if (Helpers.GetTotalPhysicalMemoryAmount() <= 1024) return;
             if (ValidatePortableJava()) return;
             {
                 var result = await DialogManager.ShowMessageAsync(this,
@@ -469,12 +468,12 @@ DEL ""%~f0"" & EXIT";
             _stopwatch = new Stopwatch();
             _stopwatch.Start();
             var webClient = new WebClient();
-            webClient.DownloadProgressChanged += new DownloadProgressChangedEventHandler((sender, args) =>
+            webClient.DownloadProgressChanged += (sender, args) =>
             {
                 DownloadProgress = args.ProgressPercentage;
                 ProgressText =
                     $"Загрузка Java: {args.BytesReceived / 1024}/{args.TotalBytesToReceive / 1024} @ {(args.BytesReceived / 1024d) / _stopwatch.Elapsed.TotalSeconds:0.00} кбвс";
-            });
+            };
 
             var download = Environment.Is64BitOperatingSystem ? JavaManifest.Get64Download() : JavaManifest.Get32Download();
             IsIndeterminate = false;

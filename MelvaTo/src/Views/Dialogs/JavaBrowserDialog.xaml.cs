@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
@@ -15,7 +16,7 @@ using Newtonsoft.Json.Linq;
 using MelvaTo.Common;
 using MelvaTo.Common.Providers;
 using MelvaTo.Models;
-using CheckBox = System.Windows.Controls.CheckBox;
+using RadioButton = System.Windows.Controls.RadioButton;
 using MessageBox = System.Windows.MessageBox;
 using Path = System.IO.Path;
 
@@ -37,8 +38,7 @@ namespace MelvaTo.Views.Dialogs
             }
         }
 
-        public System.Collections.Generic.IEnumerable<JavaLocalBuildManifest> Builds
-
+        public IEnumerable<JavaLocalBuildManifest> Builds
         {
             get { return SelectedTab == 0 ? LocalBuilds : RemoteBuilds; }
         }
@@ -232,35 +232,33 @@ namespace MelvaTo.Views.Dialogs
             {
                 return;
             }
-            if (sender as System.Windows.Controls.RadioButton == UsePreinstalledBuildRadioButton)
+            if (sender == UsePreinstalledBuildRadioButton)
             {
                 SelectButton.IsEnabled = true;
             }
-            if (sender as System.Windows.Controls.RadioButton == UsePortableBuildRadioButton)
+            if (sender == UsePortableBuildRadioButton)
             {
-                    SelectButton.IsEnabled = SelectedItem != null;
-                
+                SelectButton.IsEnabled = SelectedItem != null;
             }
-            if (sender as System.Windows.Controls.RadioButton == CustomBuildRadioButton)
+            if (sender == CustomBuildRadioButton)
             {
                 SelectButton.IsEnabled = Helpers.IsPathValid(_textBoxValue, false);
             }
 
-            System.Windows.Controls.RadioButton[] buttons = new System.Windows.Controls.RadioButton[]
+            RadioButton[] buttons = new RadioButton[]
             {
                 UsePreinstalledBuildRadioButton,
                 UsePortableBuildRadioButton,
                 CustomBuildRadioButton,
             };
 
-            foreach (System.Windows.Controls.RadioButton radioButton in buttons)
+            foreach (RadioButton radioButton in buttons)
             {
-                if (radioButton != sender as System.Windows.Controls.RadioButton)
+                if (radioButton != sender)
                 {
                     radioButton.IsChecked = false;
                 }
             }
-
         }
 
         private void TextBox_OnGotFocus(object sender, RoutedEventArgs e)
@@ -391,7 +389,7 @@ namespace MelvaTo.Views.Dialogs
         {
             try
             {
-                Directory.Delete(Path.Combine(Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java", SelectedItem.Build)), true);
+                Directory.Delete(Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java", SelectedItem.Build), true);
             }
             catch
             {

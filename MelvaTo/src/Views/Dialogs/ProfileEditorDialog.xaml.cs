@@ -348,10 +348,10 @@ namespace MelvaTo.Views.Dialogs
 
             // Matches LAUNCHER_ROOT\java\<build>\bin\java.exe, where the build folder consists
             // only of word characters.
-            var regex = new Regex("^" + Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java").Replace("\\", "\\\\") + "\\\\(\\w+)\\\\bin\\\\java.exe$");
+            var portableJavaRegex = new Regex("^" + Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java").Replace("\\", "\\\\") + "\\\\(\\w+)\\\\bin\\\\java.exe$");
             // Parsed as (managed build && 64-bit OS) || bitness not "32". Any installation not
             // reported as "32" counts as 64-bit whatever the path.
-            var is64bit = regex.Match(profile.JavaDirectory ?? string.Empty).Success && Environment.Is64BitOperatingSystem || JavaProvider.JavaBitInstallation != "32";
+            var is64bit = portableJavaRegex.Match(profile.JavaDirectory ?? string.Empty).Success && Environment.Is64BitOperatingSystem || JavaProvider.JavaBitInstallation != "32";
 
             // This is the memory slider ceiling; 32-bit setups are capped at 1024.
             MaxMemory = is64bit ? int.Parse(Helpers.GetTotalPhysicalMemoryAmount().ToString()) : 1024;
@@ -365,11 +365,11 @@ namespace MelvaTo.Views.Dialogs
                 UseDefaultJavaArguments = false;
                 // Only a lone "-Xmx<number>M" counts as simple. Anything with extra flags, or a G
                 // suffix, switches to advanced mode.
-                var regex2 = new Regex("^-Xmx(\\d+)M$");
-                if (regex2.Match(JavaArguments).Success) // Matches simple -Xmx argument
+                var memoryArgumentRegex = new Regex("^-Xmx(\\d+)M$");
+                if (memoryArgumentRegex.Match(JavaArguments).Success) // Matches simple -Xmx argument
                 {
                     UseAdvancedJavaArguments = false;
-                    var memory = int.Parse(regex2.Match(JavaArguments).Groups[1].Value);
+                    var memory = int.Parse(memoryArgumentRegex.Match(JavaArguments).Groups[1].Value);
                     // For example, "-Xmx4096M" with a ceiling of 1024 raises MaxMemory to 4096 so
                     // SelectedMemory can hold the stored value.
                     if (memory > MaxMemory)

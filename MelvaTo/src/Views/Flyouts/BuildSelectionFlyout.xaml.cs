@@ -286,7 +286,7 @@ namespace MelvaTo.Views.Flyouts
             SelectedVersion = ((ListBox) sender)?.SelectedItem as ExtendedVersion;
             if (SelectedVersion == null) return;
 
-            var selectedVersion = SelectedVersion.VersionId ?? (Equals((ListBox) sender, Releases) ? VersionList.LatestVersions.Release : VersionList.LatestVersions.Snapshot);
+            var selectedVersion = SelectedVersion.VersionId ?? (Equals(sender, Releases) ? VersionList.LatestVersions.Release : VersionList.LatestVersions.Snapshot);
             LabelSelectedVersion.Text = selectedVersion;
             LabelSelectedVersion.ToolTip = selectedVersion;
             LabelSelectedType.Text = SelectedVersion?.ReleaseType ?? (((ListBox)sender)?.Items.Cast<ExtendedVersion>().ToList().FirstOrDefault(version => version.VersionId == selectedVersion)?.ReleaseType ?? (Releases?.Items.Cast<ExtendedVersion>().ToList().FirstOrDefault(version => version.VersionId == selectedVersion)?.ReleaseType));
@@ -298,7 +298,7 @@ namespace MelvaTo.Views.Flyouts
             if (SelectedVersion?.VersionId == null) return;
             ButtonDelete.IsEnabled = SelectedVersion.IsInstalled;
 
-            if (!Equals((ListBox) sender, Releases))
+            if (!Equals(sender, Releases))
             {
                 StackPanelOptifine.Visibility = Visibility.Collapsed;
                 StackPanelForge.Visibility = Visibility.Collapsed;
@@ -378,26 +378,26 @@ namespace MelvaTo.Views.Flyouts
 
             var versionId = selectedVersion.VersionId + " с ";
 
-            var flag = false;
+            var hasForge = false;
 
             if (installForge)
             {
-                var downloadIndex = isLatestForge && _modProvider.TryGetPromoVersion(ModProvider.SupportedMods.FORGE, selectedVersion.VersionId, out var promoVersion) ? promoVersion : selectedForge;
+                var forgeVersion = isLatestForge && _modProvider.TryGetPromoVersion(ModProvider.SupportedMods.FORGE, selectedVersion.VersionId, out var promoVersion) ? promoVersion : selectedForge;
 
-                versionId += $"Forge {downloadIndex}";
+                versionId += $"Forge {forgeVersion}";
 
-                flag = true;
+                hasForge = true;
                 analyticsBundleName = "forge";
             }
 
             if (installOptifine)
             {
-                var downloadIndex = isLatestOptifine && _modProvider.TryGetPromoVersion(ModProvider.SupportedMods.OPTIFINE, selectedVersion.VersionId, out var promoVersion) ? promoVersion : selectedOptifine;
+                var optifineVersion = isLatestOptifine && _modProvider.TryGetPromoVersion(ModProvider.SupportedMods.OPTIFINE, selectedVersion.VersionId, out var promoVersion) ? promoVersion : selectedOptifine;
 
-                analyticsBundleType = flag ? "bundle" : "single";
-                analyticsBundleName = flag ? "forge_optifine" : "optifine";
+                analyticsBundleType = hasForge ? "bundle" : "single";
+                analyticsBundleName = hasForge ? "forge_optifine" : "optifine";
 
-                versionId += (flag ? ", " : string.Empty) + $"Optifine {downloadIndex}";
+                versionId += (hasForge ? ", " : string.Empty) + $"Optifine {optifineVersion}";
             }
 
             var stages = new List<ModificationInstallationDialog.Stage>
@@ -418,7 +418,7 @@ namespace MelvaTo.Views.Flyouts
 
             await Dispatcher.Invoke(async () =>
                 {
-                    await MahApps.Metro.Controls.Dialogs.DialogManager.ShowMetroDialogAsync(_mainWindow,
+                    await DialogManager.ShowMetroDialogAsync(_mainWindow,
                         _installationDialog);
                 });
 
@@ -436,12 +436,12 @@ namespace MelvaTo.Views.Flyouts
             {
                 _installationDialog.SetInProgress(ModificationInstallationDialog.Stage.FORGE);
 
-                var downloadIndex = isLatestForge && _modProvider.TryGetPromoVersion(ModProvider.SupportedMods.FORGE, selectedVersion.VersionId, out var promoVersion) ? promoVersion : selectedForge;
+                var forgeVersion = isLatestForge && _modProvider.TryGetPromoVersion(ModProvider.SupportedMods.FORGE, selectedVersion.VersionId, out var promoVersion) ? promoVersion : selectedForge;
 
-                versions.Add("forge", downloadIndex);
+                versions.Add("forge", forgeVersion);
 
                 var versionToDownload = _modProvider.ForgeVersions[selectedVersion.VersionId]
-                    .Single(forge => forge.FullVersion == downloadIndex);
+                    .Single(forge => forge.FullVersion == forgeVersion);
 
                 Helpers.CheckAndCreateDirectory(newVersionPath);
                 var installationType = GetForgeInstallationType(versionToDownload);
@@ -599,12 +599,12 @@ namespace MelvaTo.Views.Flyouts
             {
                 _installationDialog.SetInProgress(ModificationInstallationDialog.Stage.OPTIFINE);
 
-                var downloadIndex = isLatestOptifine && _modProvider.TryGetPromoVersion(ModProvider.SupportedMods.OPTIFINE, selectedVersion.VersionId, out var promoVersion) ? promoVersion : selectedOptifine;
+                var optifineVersion = isLatestOptifine && _modProvider.TryGetPromoVersion(ModProvider.SupportedMods.OPTIFINE, selectedVersion.VersionId, out var promoVersion) ? promoVersion : selectedOptifine;
 
-                versions.Add("optifine", downloadIndex);
+                versions.Add("optifine", optifineVersion);
 
                 var json = JObject.Parse(File.ReadAllText(newVersionPath + "/" + versionId + ".json"));
-                (json["libraries"] as JArray)?.Add(JObject.FromObject(ModProvider.GetOptifineLib(downloadIndex),
+                (json["libraries"] as JArray)?.Add(JObject.FromObject(ModProvider.GetOptifineLib(optifineVersion),
                     new JsonSerializer {NullValueHandling = NullValueHandling.Ignore}));
                 json["mainClass"] = "net.minecraft.launchwrapper.Launch";
                 json["type"] = "modified";
@@ -655,7 +655,7 @@ namespace MelvaTo.Views.Flyouts
                 {
                     UpdateLists(CheckBoxIsInstalled.IsChecked.GetValueOrDefault());
                     SelectedVersion = Others.Items.Cast<ExtendedVersion>().Single(v => v.VersionId == versionId);
-                    await MahApps.Metro.Controls.Dialogs.DialogManager.HideMetroDialogAsync(_mainWindow, _installationDialog);
+                    await DialogManager.HideMetroDialogAsync(_mainWindow, _installationDialog);
                 });
             }
         }

@@ -67,7 +67,7 @@ namespace MelvaTo.Views.Flyouts
             });
             InitializeComponent();
 
-            SelectedLanguage.ItemsSource = Enum.GetValues(typeof(Common.Models.LauncherSettings.SupportedLanguages)).Cast<Common.Models.LauncherSettings.SupportedLanguages>(); ;
+            SelectedLanguage.ItemsSource = Enum.GetValues(typeof(Common.Models.LauncherSettings.SupportedLanguages)).Cast<Common.Models.LauncherSettings.SupportedLanguages>();
 
             foreach (VisibilityStates mode in Enum.GetValues(typeof(VisibilityStates)))
             {
@@ -152,28 +152,28 @@ namespace MelvaTo.Views.Flyouts
 
             // This matches <launcher root>\java\<name>\bin\java.exe. Backslashes are doubled so
             // the path's separators match literally.
-            var rx = new System.Text.RegularExpressions.Regex(
+            var portableJavaRegex = new System.Text.RegularExpressions.Regex(
                 "^" + System.IO.Path
                     .Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT),
                         "java")
                     .Replace("\\", "\\\\") + "\\\\(\\w+)\\\\bin\\\\java.exe$");
             // && binds tighter than ||, so this is (bundled Java on a 64-bit OS) or (installation
             // bitness not "32").
-            var showExtendedRamSlider = (rx.Match(DefaultJavaExecutable ?? string.Empty).Success &&
+            var showExtendedRamSlider = (portableJavaRegex.Match(DefaultJavaExecutable ?? string.Empty).Success &&
                                          Environment.Is64BitOperatingSystem || JavaProvider.JavaBitInstallation != "32");
 
             // The full physical memory amount is offered only in that case. Otherwise the slider
             // stops at 1024.
             RamSlider.Maximum = showExtendedRamSlider ? Helpers.GetTotalPhysicalMemoryAmount() : 1024;
 
-            var rx2 = new System.Text.RegularExpressions.Regex("^-Xmx(\\d+)M$");
+            var memoryArgumentRegex = new System.Text.RegularExpressions.Regex("^-Xmx(\\d+)M$");
             // Only arguments that are exactly "-Xmx<digits>M" use slider mode. "-Xmx2048M" puts
             // the slider at 2048. "-Xmx2G" or any extra flag switches to advanced mode.
-            if (rx2.Match(App.LauncherSettings.DefaultJavaArguments).Success)
+            if (memoryArgumentRegex.Match(App.LauncherSettings.DefaultJavaArguments).Success)
             {
                 UseAdvancedJvmArgs.IsChecked = false;
 
-                var ram = int.Parse(rx2.Match(App.LauncherSettings.DefaultJavaArguments)
+                var ram = int.Parse(memoryArgumentRegex.Match(App.LauncherSettings.DefaultJavaArguments)
                     .Groups[1].Value);
                 // A WPF Slider clamps Value to Maximum, so a saved value above the computed limit
                 // raises the limit instead of being cut down.

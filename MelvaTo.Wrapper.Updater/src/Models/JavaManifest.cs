@@ -5,10 +5,10 @@ namespace MelvaTo.Wrapper.Updater.Models
     public class JavaManifest
     {
         [JsonProperty("32")]
-        private string _32 { get; set; }
+        private string _download32 { get; set; }
 
         [JsonProperty("64")]
-        private string _64 { get; set; }
+        private string _download64 { get; set; }
 
         [JsonProperty("build")]
         public string Build { get; set; }
@@ -17,12 +17,12 @@ namespace MelvaTo.Wrapper.Updater.Models
 
         public string Get32Download()
         {
-            return _baseUrl + _32;
+            return _baseUrl + _download32;
         }
 
         public string Get64Download()
         {
-            return _baseUrl + _64;
+            return _baseUrl + _download64;
         }
     }
 }

@@ -53,14 +53,14 @@ namespace MelvaTo.Appearance
             {
                 // Entries that fail IsValidImageFile are dropped unless they are built-in;
                 // built-in pack URIs skip the file check.
-                var toReturn = from images in _backgroundImages
-                               where Common.Helpers.IsValidImageFile(images.Source) || images.IsDefault == true
+                var toReturn = from image in _backgroundImages
+                               where Common.Helpers.IsValidImageFile(image.Source) || image.IsDefault
                                select new Image
                                {
-                                   Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(images.Source)),
-                                   Stretch = images.Stretch,
-                                   HorizontalAlignment = images.HorizontalAlignment,
-                                   VerticalAlignment = images.VerticalAlignment
+                                   Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(image.Source)),
+                                   Stretch = image.Stretch,
+                                   HorizontalAlignment = image.HorizontalAlignment,
+                                   VerticalAlignment = image.VerticalAlignment
                                };
                 // Each read builds new Image and BitmapImage objects.
                 return toReturn.ToList();

@@ -180,12 +180,12 @@ namespace MelvaTo.Views.Dialogs
             }
             else
             {
-                var regex = new Regex("^" + Regex.Escape(Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java")) + "\\\\([^\\\\]+)\\\\bin\\\\java.exe$");
+                var portableJavaRegex = new Regex("^" + Regex.Escape(Path.Combine(DirectoryProvider.GetSpecialDirectory(DirectoryProvider.SpecialMcDirectory.LAUNCHER_ROOT), "java")) + "\\\\([^\\\\]+)\\\\bin\\\\java.exe$");
                 if ((oldPath == JavaLocalPath) && (!string.IsNullOrWhiteSpace(JavaLocalPath)))
                 {
                     UsePreinstalledBuildRadioButton.IsChecked = true;
                 }
-                else if (regex.Match(oldPath).Success)
+                else if (portableJavaRegex.Match(oldPath).Success)
                 {
                     UsePortableBuildRadioButton.IsChecked = true;
                 }
